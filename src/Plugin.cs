@@ -227,7 +227,7 @@ namespace KeysMonster
                 return;
             }
             // The ally cooldown is bypassed for testing.
-            bool spawned = CaseOhDirector.Summon(PlayerAvatar.instance, ignoreCooldown: true);
+            bool spawned = CaseOhDirector.Summon(PlayerAvatar.instance, force: true);
             Log.LogInfo(spawned ? "Debug: summoned CaseOh." : "Debug: could not summon CaseOh (already here, or the prefab is missing).");
         }
 
