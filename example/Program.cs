@@ -31,6 +31,7 @@ namespace KeysMonster.Example
                     if (typeof(BaseUnityPlugin).IsAssignableFrom(type) && type.GetCustomAttribute<BepInPlugin>() is BepInPlugin meta)
                     {
                         Console.WriteLine($"[host] Loading [{meta.Name} {meta.Version}]");
+                        BepInEx.Bootstrap.Chainloader.PluginLocations[meta.GUID] = dll;
                         plugins.Add((BaseUnityPlugin)manager.AddComponent(type));
                         Console.WriteLine($"[host] Config file: {Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg")}");
                     }
@@ -46,7 +47,9 @@ namespace KeysMonster.Example
             game.AddComponent<GameManager>().gameMode = multiplayer ? 1 : 0;
             PhotonNetwork.InRoom = multiplayer;
             game.AddComponent<GameDirector>();
+            UnityEngine.Object.DontDestroyOnLoad(game);
             var player = new GameObject("Player").AddComponent<PlayerAvatar>();
+            UnityEngine.Object.DontDestroyOnLoad(player);
             player.playerName = "Player";
             GameDirector.instance.PlayerList.Add(player);
             game.AddComponent<EnemyDirector>();
@@ -54,10 +57,10 @@ namespace KeysMonster.Example
             return player;
         }
 
-        /// <summary>Unloads the current level with everything in it and generates the next one.</summary>
+        /// <summary>Loads the next level's scene, which generates the level; players and directors stay.</summary>
         public static void NextLevel()
         {
-            if (LevelGenerator.Instance) UnityEngine.Object.Destroy(LevelGenerator.Instance.gameObject);
+            EngineLoop.LoadScene();
             new GameObject("Level").AddComponent<LevelGenerator>();
             EngineLoop.Frame();
         }

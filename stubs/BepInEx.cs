@@ -39,6 +39,16 @@ namespace BepInEx
         public static string ConfigPath { get; set; } = Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
     }
 
+    namespace Bootstrap
+    {
+        /// <summary>The loader's record of the plug-ins it loads.</summary>
+        public static class Chainloader
+        {
+            /// <summary>Path of each plug-in's DLL by GUID, filled by the host as it loads them.</summary>
+            public static readonly Dictionary<string, string> PluginLocations = new Dictionary<string, string>();
+        }
+    }
+
     /// <summary>Base of a plug-in component; sets up its log, config and info from its [BepInPlugin].</summary>
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
     {
@@ -46,7 +56,9 @@ namespace BepInEx
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>()
                 ?? throw new InvalidOperationException($"{GetType().FullName} has no [BepInPlugin] attribute.");
-            Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
+            // The loader records where it found each plug-in's DLL before it creates the plug-in.
+            string location = Bootstrap.Chainloader.PluginLocations.TryGetValue(meta.GUID, out var found) ? found : GetType().Assembly.Location;
+            Info = new PluginInfo { Metadata = meta, Location = location };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true, meta);
         }

@@ -58,7 +58,12 @@ namespace UnityEngine
         }
 
         public static void DestroyImmediate(Object obj) => Destroy(obj);
-        public static void DontDestroyOnLoad(Object obj) { }
+        /// <summary>Keeps the object's whole hierarchy through scene loads.</summary>
+        public static void DontDestroyOnLoad(Object obj)
+        {
+            if (obj is GameObject go) go.transform.root.gameObject.persistent = true;
+            else if (obj is Component c) c.transform.root.gameObject.persistent = true;
+        }
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false, default, default);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false, default, default);
@@ -164,7 +169,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         private bool activeSelfFlag = true;
-        internal bool activeCached = true;
+        internal bool activeCached = true, persistent;
         public int layer;
         public string tag = "Untagged";
 
@@ -623,6 +628,13 @@ namespace UnityEngine
         public static void Run(float seconds, float dt = 1f / 60f)
         {
             for (float t = 0f; t < seconds - 1e-5f; t += dt) Frame(dt);
+        }
+
+        /// <summary>Loads a new scene: every top-level object goes but those kept with DontDestroyOnLoad or DontSave.</summary>
+        public static void LoadScene()
+        {
+            foreach (var go in Roots)
+                if (!go.persistent && (go.hideFlags & HideFlags.DontSave) == 0) Object.Destroy(go);
         }
 
         /// <summary>Destroys every object and starts time again from zero, as a fresh process would.</summary>

@@ -254,6 +254,7 @@ internal static class VanillaEnemies
         {
             holder = new GameObject("Game Prefabs");
             holder.SetActive(false);
+            Object.DontDestroyOnLoad(holder);
         }
         var root = new GameObject(enemyName);
         root.transform.SetParent(holder.transform, false);

@@ -1,0 +1,129 @@
+using System;
+using System.IO;
+using System.Linq;
+using Photon.Pun;
+using UnityEngine;
+using Xunit;
+
+namespace KeysMonster.Tests
+{
+    /// <summary>The jobs of the start, run as a player runs them: the host loads the plug-in, then commands.</summary>
+    public class StartTests
+    {
+        const string Pack = "[Keys]\nForceSpawnEveryLevel = true\n";
+
+        static void WalkTo(Game game, EnemyKeys key)
+            => game.Do(FormattableString.Invariant($"walk {key.Position.x} {key.Position.z - 1f}"));
+
+        [Fact]
+        public void PluginLoadsAndWritesItsConfig()
+        {
+            using var game = new Game("[Keys]\nHealth = 5000\n");
+            Assert.Contains("KeysMonster 1.0.1 loaded.", game.Output);
+            Assert.Contains("5 methods patched", game.Output);
+            string file = File.ReadAllText(game.ConfigPath);
+            Assert.Contains("[CaseOh]", file);
+            Assert.Contains("SpawnChance = 25", file);
+            // Out-of-range values in the file are clamped to the range the plug-in states.
+            Assert.Equal(1000, Plugin.KeysHealth.Value);
+        }
+
+        [Fact]
+        public void AKeyNoticesAPlayerChantsAndBites()
+        {
+            using var game = new Game(Pack + "[CaseOh]\nSpawnChance = 0\n");
+            var key = game.Keys[0];
+            WalkTo(game, key);
+            Assert.True(game.RunUntil(() => key.currentState == EnemyKeys.State.Notice, 5f));
+            Assert.Contains("[sound] keys_chant1", game.Output);
+            Assert.True(game.RunUntil(() => game.Player.health < 100, 10f));
+            Assert.Contains("Player took 10 damage", game.Output);
+        }
+
+        [Theory]
+        [InlineData(100, true)]
+        [InlineData(0, false)]
+        public void CaseOhComesWhenAKeyNoticesByChance(int chance, bool comes)
+        {
+            using var game = new Game(Pack + $"[CaseOh]\nSpawnChance = {chance}\n");
+            WalkTo(game, game.Keys[0]);
+            game.RunUntil(() => game.Keys.Any(k => k.currentState == EnemyKeys.State.Notice), 5f);
+            game.Do("run 0.1");
+            Assert.Equal(comes, (bool)CaseOhAlly.Current);
+        }
+
+        [Fact]
+        public void CaseOhDoesNotComeAgainInsideTheCooldown()
+        {
+            using var game = new Game(Pack + "[CaseOh]\nSpawnChance = 100\nDuration = 5\nCooldown = 900\n");
+            WalkTo(game, game.Keys[0]);
+            Assert.True(game.RunUntil(() => CaseOhAlly.Current, 5f));
+            Assert.True(game.RunUntil(() => !CaseOhAlly.Current, 10f));
+            CaseOhDirector.OnKeysNotice(game.Player);
+            Assert.False(CaseOhAlly.Current);
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void CaseOhZapsAKeyAndKillsOnlyWhenAllowed(bool canKill)
+        {
+            using var game = new Game(Pack + $"SwarmSize = 1\nBiteDamage = 1\n[CaseOh]\nSpawnChance = 0\nRayGunDamage = 40\nRayGunCanKill = {canKill}\n[Debug]\nEnableHotkeys = true\n");
+            var key = game.Keys[0];
+            var health = key.enemy.Health;
+            WalkTo(game, key);
+            game.Do("press F10");
+            Assert.True(game.RunUntil(() => key.IsStunnedVisual, 8f));
+            game.RunUntil(() => health.dead, 15f);
+            Assert.Equal(canKill, health.dead);
+            // Without killing, a zap lands only while the health is above the damage: 100, 60, 20.
+            if (!canKill) Assert.Equal(20, health.healthCurrent);
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void HotkeysWorkOnlyWhenEnabled(bool enabled)
+        {
+            using var game = new Game($"[Keys]\nExtraPackChance = 0\nDifficultyTier = 3\n[CaseOh]\nSpawnChance = 0\n[Debug]\nEnableHotkeys = {enabled}\n");
+            game.Do("press F9", "press F10");
+            Assert.Equal(enabled ? 3 : 0, game.Keys.Length);
+            Assert.Equal(enabled, (bool)CaseOhAlly.Current);
+        }
+
+        [Theory]
+        [InlineData("caseoh1.ogg", "caseoh1")]
+        [InlineData("caseoh2.mp3", "caseoh2")]
+        [InlineData("caseoh3.ogg", "ally_voice1")]
+        public void AClipInTheConfigFolderReplacesCaseOhsVoice(string file, string voice)
+        {
+            using var game = new Game("", prepare: dir =>
+            {
+                string folder = Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config", "KeysMonster")).FullName;
+                string data = Path.Combine(AppContext.BaseDirectory, "data", file);
+                // A file that is not audio is skipped, and the bundled voice stays.
+                if (File.Exists(data)) File.Copy(data, Path.Combine(folder, file));
+                else File.WriteAllText(Path.Combine(folder, file), "not audio");
+            });
+            game.Do("run 0.1");
+            Assert.Equal(voice, Assets.AllyVoice.Single().name);
+        }
+
+        [Fact]
+        public void TheAllysNetworkStateReadsBackTheSameOnTheOtherSide()
+        {
+            using var game = new Game("[Debug]\nEnableHotkeys = true\n");
+            game.Do("press F10", "run 1");
+            var host = CaseOhAlly.Current;
+            var remote = UnityEngine.Object.Instantiate(Templates.AllyPrefab).GetComponent<CaseOhAlly>();
+            var sent = new PhotonStream(true, null);
+            host.OnPhotonSerializeView(sent, default);
+            remote.OnPhotonSerializeView(new PhotonStream(false, sent.ToArray()), default);
+            Assert.Equal(host.transform.position, Game.Get<Vector3>(remote, "netPosition"));
+            Assert.Equal(Game.Get<float>(host, "yaw"), Game.Get<float>(remote, "netYaw"));
+            Assert.Equal(Game.Get<Vector3>(host, "aimPoint"), Game.Get<Vector3>(remote, "aimPoint"));
+            Assert.Equal(host.firing, remote.firing);
+            Assert.Equal(Game.Get<bool>(host, "leaving"), Game.Get<bool>(remote, "leaving"));
+        }
+    }
+}
