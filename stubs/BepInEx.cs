@@ -80,8 +80,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        public void LogDebug(object data) => Log("Debug", data);
-        public void LogMessage(object data) => Log("Message", data);
 
         // e.g. "[Info   :  KeysMonster] text"
         void Log(string level, object data) => Console.Out.WriteLine($"[{level,-7}:  {SourceName}] {data}");
@@ -213,7 +211,6 @@ namespace BepInEx.Configuration
             set { this.value = Clamp(value); file.Save(); }
         }
 
-        public object BoxedValue { get => Value; set => Value = (T)value; }
 
         T Clamp(T v) => Description.AcceptableValues == null ? v : (T)Description.AcceptableValues.Clamp(v);
 

@@ -25,7 +25,6 @@ namespace Photon.Pun
     /// <summary>A member of the room.</summary>
     public sealed class Player
     {
-        public int ActorNumber;
         public bool IsMasterClient;
     }
 
@@ -47,7 +46,6 @@ namespace Photon.Pun
         }
 
         public bool IsWriting { get; }
-        public bool IsReading => !IsWriting;
         public void SendNext(object value) => data.Add(value);
         public object ReceiveNext() => data[readIndex++];
         public object[] ToArray() => data.ToArray();
@@ -99,8 +97,6 @@ namespace Photon.Pun
         public ObservableSearch observableSearch;
         public List<Component> ObservedComponents;
 
-        public bool IsMine => PhotonNetwork.IsMasterClient || !PhotonNetwork.InRoom;
-
         /// <summary>Calls the [PunRPC] method on this object's components when the target includes this process.</summary>
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
@@ -130,9 +126,8 @@ namespace Photon.Pun
 
         /// <summary>True while this process hosts a networked room.</summary>
         public static bool InRoom { get; set; }
-        public static bool OfflineMode { get; set; }
         public static bool IsMasterClient => true;
-        public static Player LocalPlayer { get; } = new Player { ActorNumber = 1, IsMasterClient = true };
+        public static Player LocalPlayer { get; } = new Player { IsMasterClient = true };
         public static IPunPrefabPool PrefabPool { get; set; } = new DefaultPool();
 
         /// <summary>Makes a room object from the prefab pool and gives each of its views a new id.</summary>

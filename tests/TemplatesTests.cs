@@ -9,12 +9,13 @@ namespace KeysMonster.Tests
     /// <summary>The Keys template as the game spawns it: the pack, its wiring and stats, the config, the look.</summary>
     public class TemplatesTests
     {
-        const string Quiet = "[Keys]\nExtraPackChance = 0\n[CaseOh]\nSpawnChance = 0\n[Keys]\n";
+        /// <summary>No pack but the forced one (level 1 picks no tier-3 enemy), and no ally.</summary>
+        static string Quiet(string keys) => $"[Keys]\nExtraPackChance = 0\nDifficultyTier = 3\n{keys}[CaseOh]\nSpawnChance = 0\n";
 
         [Fact]
         public void SetupSpawnsAWiredPackWithTheConfiguredStats()
         {
-            using var game = new Game(Quiet + "SwarmSize = 4\nHealth = 250\nBiteDamage = 17\n");
+            using var game = new Game(Quiet("SwarmSize = 4\nHealth = 250\nBiteDamage = 17\n"));
             Assert.Empty(game.Keys);
             LevelGenerator.Instance.EnemySpawn(Templates.KeysSetup, new Vector3(8f, 0f, 8f));
             Assert.Equal(4, game.Keys.Length);
@@ -30,7 +31,7 @@ namespace KeysMonster.Tests
         [Fact]
         public void AChangedConfigFileReachesTheNextLevelsKeys()
         {
-            using var game = new Game(Quiet + "ForceSpawnEveryLevel = true\nSwarmSize = 2\nHealth = 100\n");
+            using var game = new Game(Quiet("ForceSpawnEveryLevel = true\nSwarmSize = 2\nHealth = 100\n"));
             Assert.Equal(2, game.Keys.Length);
             game.SetConfig("Health", "300");
             game.SetConfig("SwarmSize", "5");
@@ -42,7 +43,7 @@ namespace KeysMonster.Tests
         [Fact]
         public void TheLookGrowsInAndTheJawDropsWhileBiting()
         {
-            using var game = new Game(Quiet + "ForceSpawnEveryLevel = true\nSwarmSize = 1\n");
+            using var game = new Game(Quiet("ForceSpawnEveryLevel = true\nSwarmSize = 1\n"));
             var key = Assert.Single(game.Keys);
             var visual = Game.Get<KeysVisual>(key, "visual");
             Transform body = visual.transform.Find("Body"), jaw = visual.transform.Find("Body/Head/Jaw");
@@ -60,7 +61,7 @@ namespace KeysMonster.Tests
         [InlineData(false)]
         public void AModelFileReplacesTheProceduralBody(bool withModel)
         {
-            using var game = new Game(Quiet + "ForceSpawnEveryLevel = true\nSwarmSize = 1\n", prepare: dir =>
+            using var game = new Game(Quiet("ForceSpawnEveryLevel = true\nSwarmSize = 1\n"), prepare: dir =>
             {
                 if (!withModel) return;
                 string model = Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "plugins", "KeysMonster", "model")).FullName;

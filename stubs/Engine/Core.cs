@@ -57,7 +57,6 @@ namespace UnityEngine
             }
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
         /// <summary>Keeps the object's whole hierarchy through scene loads.</summary>
         public static void DontDestroyOnLoad(Object obj)
         {
@@ -171,7 +170,6 @@ namespace UnityEngine
         private bool activeSelfFlag = true;
         internal bool activeCached = true, persistent;
         public int layer;
-        public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] types)
@@ -241,7 +239,7 @@ namespace UnityEngine
 
         internal GameObject CloneStructure(Dictionary<object, object> map)
         {
-            var copy = new GameObject(name) { layer = layer, tag = tag, hideFlags = hideFlags, activeSelfFlag = activeSelfFlag, activeCached = false };
+            var copy = new GameObject(name) { layer = layer, hideFlags = hideFlags, activeSelfFlag = activeSelfFlag, activeCached = false };
             map[this] = copy;
             map[transform] = copy.transform;
             copy.transform.SetLocal(transform.localPosition, transform.localRotation, transform.localScale);
@@ -289,7 +287,6 @@ namespace UnityEngine
         public GameObject gameObject { get => owner; internal set => owner = value; }
         public Transform transform => owner.transform;
         public override string name { get => owner != null ? owner.name : base.name; set { if (owner != null) owner.name = value; else base.name = value; } }
-        public string tag => owner.tag;
 
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);
@@ -367,7 +364,6 @@ namespace UnityEngine
         }
 
         public void StopAllCoroutines() => coroutines.Clear();
-        public void StopCoroutine(Coroutine co) => coroutines.Remove(co);
 
         internal void StepCoroutines()
         {
@@ -425,7 +421,7 @@ namespace UnityEngine
     }
 
     /// <summary>Position, rotation and scale in a parent's space, and the children.</summary>
-    public sealed class Transform : Component, IEnumerable
+    public sealed class Transform : Component
     {
         private Vector3 localPos;
         private Quaternion localRot = Quaternion.identity;
@@ -438,12 +434,9 @@ namespace UnityEngine
         public Vector3 localPosition { get => localPos; set => localPos = value; }
         public Quaternion localRotation { get => localRot; set => localRot = value; }
         public Vector3 localScale { get => localScl; set => localScl = value; }
-        public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRot = Quaternion.Euler(value); }
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public Transform root => parentTransform == null ? this : parentTransform.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public Matrix4x4 localToWorldMatrix => parentTransform == null
             ? Matrix4x4.TRS(localPos, localRot, localScl)
@@ -470,11 +463,6 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void LookAt(Vector3 target) { var d = target - position; if (d.sqrMagnitude > 1e-8f) rotation = Quaternion.LookRotation(d); }
 
         /// <summary>Moves this transform under another; worldPositionStays keeps where it is in the world.</summary>
         public void SetParent(Transform newParent, bool worldPositionStays = true)
@@ -508,8 +496,6 @@ namespace UnityEngine
             }
             return t;
         }
-
-        public bool IsChildOf(Transform other) => this == other || (parentTransform != null && parentTransform.IsChildOf(other));
 
         public new T GetComponentInChildren<T>(bool includeInactive = false)
         {
@@ -546,8 +532,6 @@ namespace UnityEngine
             }
             return default;
         }
-
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
     }
 
     /// <summary>Game time, advanced by the frame loop.</summary>

@@ -151,11 +151,6 @@ namespace UnityEngine
             colors.CopyTo(pixels, 0);
         }
 
-        /// <summary>The pixel at (x, y) from the bottom-left; outside the texture, repeats or clamps by wrapMode.</summary>
-        public Color GetPixel(int x, int y) => Readable[Wrap(y, height) * width + Wrap(x, width)];
-
-        int Wrap(int v, int n) => wrapMode == TextureWrapMode.Repeat ? (v % n + n) % n : Math.Clamp(v, 0, n - 1);
-
         /// <summary>Nothing to upload here; makeNoLongerReadable drops the CPU copy of the pixels.</summary>
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {

@@ -99,8 +99,6 @@ namespace UnityEngine
         public void SetTexture(string property, Texture value) => Set(property, value);
         public void SetColor(string property, Color value) => Set(property, value);
         public void SetFloat(string property, float value) => Set(property, value);
-        public Texture GetTexture(string property) => values.TryGetValue(property, out var v) ? v as Texture : null;
-        public Color GetColor(string property) => values.TryGetValue(property, out var v) && v is Color c ? c : default;
 
         private void Set(string property, object value)
         {
@@ -113,7 +111,6 @@ namespace UnityEngine
     {
         internal readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
         public void SetColor(int id, Color value) => colors[id] = value;
-        public Color GetColor(int id) => colors.TryGetValue(id, out var c) ? c : default;
     }
 
     public class Renderer : Component
@@ -126,10 +123,6 @@ namespace UnityEngine
 
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties;
-        public void GetPropertyBlock(MaterialPropertyBlock dest)
-        {
-            if (block != null) foreach (var pair in block.colors) dest.colors[pair.Key] = pair.Value;
-        }
     }
 
     public sealed class MeshRenderer : Renderer { }
@@ -160,14 +153,13 @@ namespace UnityEngine
     /// <summary>A body whose pose is its transform's. Forces change its velocity; nothing integrates it.</summary>
     public sealed class Rigidbody : Component
     {
-        public bool isKinematic, useGravity = true;
+        public bool isKinematic;
         public float mass = 1f;
         public RigidbodyConstraints constraints;
         public Vector3 velocity, angularVelocity;
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 p) => transform.position = p;
         public void MoveRotation(Quaternion r) => transform.rotation = r;
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
@@ -316,8 +308,6 @@ namespace UnityEngine.Events
     {
         [NonSerialized] private List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
     }
 
@@ -326,7 +316,6 @@ namespace UnityEngine.Events
     {
         [NonSerialized] private List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
         public void Invoke(T0 arg) { foreach (var l in listeners.ToArray()) l(arg); }
     }
 }
@@ -344,7 +333,6 @@ namespace UnityEngine.InputSystem
     public sealed class KeyControl
     {
         public bool wasPressedThisFrame { get; internal set; }
-        public bool isPressed => wasPressedThisFrame;
     }
 
     /// <summary>The keyboard. The host presses a key with Press; it reads as pressed for the next frame.</summary>
