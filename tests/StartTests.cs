@@ -29,6 +29,16 @@ namespace KeysMonster.Tests
         }
 
         [Fact]
+        public void AnUnknownCommandOrABadNumberShowsTheUsageAndTheGameGoesOn()
+        {
+            using var game = new Game();
+            Assert.True(Example.Host.Execute("jump"));
+            Assert.True(Example.Host.Execute("walk 3 north"));
+            Assert.Equal(2, game.Output.Split(Example.Host.Usage).Length - 1);
+            Assert.False(Example.Host.Execute("quit"));
+        }
+
+        [Fact]
         public void AKeyNoticesAPlayerChantsAndBites()
         {
             using var game = new Game(Pack + "[CaseOh]\nSpawnChance = 0\n");

@@ -30,7 +30,6 @@ public class EnemyParent : MonoBehaviour
         Spawned = true;
         SpawnedTimer = UnityEngine.Random.Range(180f, 300f);
         Enemy.CurrentState = EnemyState.Spawn;
-        Enemy.leaving = false;
         Enemy.transform.position = position;
         if (Enemy.HasRigidbody) Enemy.Rigidbody.transform.position = position;
         if (Enemy.HasHealth)
@@ -92,7 +91,6 @@ public class Enemy : MonoBehaviour
     public EnemyStateStunned StateStunned;
     public EnemyJump Jump;
     public bool HasRigidbody, HasVision, HasHealth, HasStateInvestigate, HasStateStunned;
-    internal bool leaving;
 
     private void Awake()
     {

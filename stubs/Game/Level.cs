@@ -302,7 +302,8 @@ public static class SemiFunc
     /// <summary>True when the enemy's time in the level is nearly up, so it heads away.</summary>
     public static bool EnemyForceLeave(Enemy enemy) => enemy.EnemyParent && enemy.EnemyParent.SpawnedTimer < 15f;
 
-    public static void EnemyLeaveStart(Enemy enemy) => enemy.leaving = true;
+    /// <summary>Nothing in the stand-in game waits on an enemy that starts to leave.</summary>
+    public static void EnemyLeaveStart(Enemy enemy) { }
 
     public static bool MasterOnlyRPC(PhotonMessageInfo info) => !GameManager.Multiplayer() || info.Sender == null || info.Sender.IsMasterClient;
 
