@@ -226,7 +226,7 @@ namespace KeysMonster
                 Log.LogInfo("Summon hotkey ignored: you must be the host and inside a level.");
                 return;
             }
-            // The ally cooldown is bypassed for testing.
+            // The ally cooldown is bypassed for testing, and force summons him even with the ally switched off.
             bool spawned = CaseOhDirector.Summon(PlayerAvatar.instance, force: true);
             Log.LogInfo(spawned ? "Debug: summoned CaseOh." : "Debug: could not summon CaseOh (already here, or the prefab is missing).");
         }

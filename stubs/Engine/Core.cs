@@ -78,13 +78,7 @@ namespace UnityEngine
         private static T Instantiate<T>(T original, Transform parent, bool place, Vector3 position, Quaternion rotation) where T : Object
         {
             if (IsDead(original)) throw new ArgumentException("The object to instantiate is null.");
-            GameObject source = original is GameObject g ? g : original is Component c ? c.gameObject : null;
-            if (source == null)
-            {
-                var copy = (Object)Cloner.CloneObject(original);
-                copy.name = original.name + "(Clone)";
-                return (T)copy;
-            }
+            GameObject source = original is GameObject g ? g : ((Component)(Object)original).gameObject;
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             EngineLoop.building++;
             GameObject clone;
@@ -120,16 +114,6 @@ namespace UnityEngine
         private static bool Serialized(FieldInfo f)
             => !f.IsNotSerialized && !f.IsInitOnly && (f.IsPublic || f.IsDefined(typeof(SerializeField))
                || f.Name.EndsWith("k__BackingField", StringComparison.Ordinal) && f.DeclaringType.Namespace?.StartsWith("UnityEngine") == true);
-
-        internal static object CloneObject(object o)
-        {
-            object copy;
-            try { copy = Activator.CreateInstance(o.GetType(), true); }
-            catch (MissingMethodException) { copy = RuntimeHelpers.GetUninitializedObject(o.GetType()); }
-            var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
-            CopyFields(o, copy, map);
-            return copy;
-        }
 
         private static object Copy(object v, Dictionary<object, object> map)
         {
