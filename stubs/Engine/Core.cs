@@ -155,15 +155,13 @@ namespace UnityEngine
         internal bool activeCached = true, persistent;
         public int layer;
 
-        public GameObject() : this("New Game Object") { }
-        public GameObject(string name, params Type[] types)
+        public GameObject(string name)
         {
             this.name = name;
             var t = new Transform();
             t.gameObject = this;
             components.Add(t);
             EngineLoop.roots.Add(this);
-            foreach (var type in types) AddComponent(type);
         }
 
         public Transform transform => (Transform)components[0];
@@ -190,7 +188,7 @@ namespace UnityEngine
                 {
                     if (c is not Behaviour b || b.destroyed) continue;
                     if (now) b.AwakeOnce();
-                    b.SetLive(now && b.enabledFlag && activeCached);
+                    b.SetLive(now && b.enabledFlag);
                     if (!now) (b as MonoBehaviour)?.StopAllCoroutines();
                 }
             }
@@ -216,7 +214,6 @@ namespace UnityEngine
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
         public T[] GetComponents<T>() => components.Where(c => c is T && !c.destroyed).Cast<T>().ToArray();
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
@@ -273,9 +270,7 @@ namespace UnityEngine
         public override string name { get => owner != null ? owner.name : base.name; set { if (owner != null) owner.name = value; else base.name = value; } }
 
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
         public T[] GetComponents<T>() => owner.GetComponents<T>();
-        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
@@ -439,11 +434,10 @@ namespace UnityEngine
             set => localRot = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 lossyScale => parentTransform == null ? localScl : Vector3.Scale(parentTransform.lossyScale, localScl);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
@@ -526,7 +520,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime => inFixedStep ? fixedDeltaTime : frameDelta;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static int frameCount { get; internal set; }
     }
 
     /// <summary>
@@ -545,9 +538,6 @@ namespace UnityEngine
         /// <summary>Every live object at the top of the scene.</summary>
         public static IEnumerable<GameObject> Roots => roots.Where(g => !g.destroyed).ToArray();
 
-        /// <summary>Set when a lifecycle call throws; the message also goes to the console.</summary>
-        public static event Action<string> Error;
-
         internal static void Register(Component c)
         {
             if (c is Behaviour b) behaviours.Add(b);
@@ -557,18 +547,13 @@ namespace UnityEngine
         internal static void Schedule(float delay, Action action) => scheduled.Add((Time.time + delay, action));
 
         internal static void Report(Object source, string method, Exception e)
-        {
-            string text = $"[engine] {method} of {source} threw: {e}";
-            Console.WriteLine(text);
-            Error?.Invoke(text);
-        }
+            => Console.WriteLine($"[engine] {method} of {source} threw: {e}");
 
         /// <summary>Advances the game by one frame of dt seconds.</summary>
         public static void Frame(float dt = 1f / 60f)
         {
             Time.frameDelta = dt;
             Time.time += dt;
-            Time.frameCount++;
             Keyboard.current?.BeginFrame();
             behaviours.RemoveAll(b => b.destroyed);
             var live = behaviours.ToArray();
@@ -614,7 +599,6 @@ namespace UnityEngine
             colliders.Clear();
             scheduled.Clear();
             Time.time = 0f;
-            Time.frameCount = 0;
             fixedClock = 0f;
         }
     }

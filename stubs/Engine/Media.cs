@@ -63,8 +63,6 @@ namespace UnityEngine
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public float spatialBlend { get; set; }
-        public float minDistance { get; set; } = 1f;
-        public float maxDistance { get; set; } = 500f;
         public bool isPlaying { get; private set; }
         /// <summary>Playback position in seconds.</summary>
         public float time { get; set; }
@@ -99,7 +97,7 @@ namespace UnityEngine
         void OnDisable() => Stop();
     }
 
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
+    public enum TextureFormat { RGBA32 = 4 }
 
     public enum TextureWrapMode { Repeat, Clamp }
 
