@@ -25,6 +25,8 @@ namespace KeysMonster.Tests
             // A new process starts with no ally cooldown and no recent chant left over.
             typeof(CaseOhDirector).GetField("nextAllowed", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
             typeof(EnemyKeys).GetField("lastFullChant", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -999f);
+            // ...no fire windows read for a clip...
+            ((System.Collections.IDictionary)typeof(Assets).GetField("fireWindows", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             // ...and no model or materials loaded yet.
             Assets.MaterialsReady = false;
             Assets.KeyModelMesh = null;

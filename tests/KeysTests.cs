@@ -42,18 +42,45 @@ namespace KeysMonster.Tests
         }
 
         [Fact]
+        public void AStunEndsInAChaseOnlyWithATargetAndAChaseThatRunsOutLeaves()
+        {
+            using var game = new Game("[Keys]\nForceSpawnEveryLevel = true\nSwarmSize = 1\nChaseSpeed = 1\n[CaseOh]\nSpawnChance = 0\n");
+            var key = game.Keys[0];
+            EnemyKeys.State AfterStun()
+            {
+                key.enemy.StateStunned.Set(0.5f);
+                Assert.True(game.RunUntil(() => key.currentState == EnemyKeys.State.Stun, 0.5f));
+                Assert.True(game.RunUntil(() => key.currentState != EnemyKeys.State.Stun, 2f));
+                return key.currentState;
+            }
+            Assert.True(game.RunUntil(() => key.currentState == EnemyKeys.State.Idle, 3f));
+            Assert.Equal(EnemyKeys.State.Idle, AfterStun());
+
+            game.Do(FormattableString.Invariant($"walk {key.Position.x} {key.Position.z - 1f}"));
+            Assert.True(game.RunUntil(() => key.currentState == EnemyKeys.State.Chase, 5f));
+            Assert.Equal(EnemyKeys.State.Chase, AfterStun());
+            // Out of its sight and reach, the chase runs its 12 s out.
+            game.Do("walk -19 -19");
+            Assert.False(game.RunUntil(() => key.currentState == EnemyKeys.State.Leave, 10f));
+            Assert.True(game.RunUntil(() => key.currentState == EnemyKeys.State.Leave, 6f));
+        }
+
+        [Fact]
         public void AKeyLeavesAndDespawnsWhenItsTimeIsUp()
         {
             using var game = new Game(Pack);
             var key = game.Keys[0];
-            bool left = false, despawning = false;
+            bool left = false;
+            float despawning = -1f;
             Assert.True(game.RunUntil(() =>
             {
                 left |= key.currentState == EnemyKeys.State.Leave;
-                despawning |= key.currentState == EnemyKeys.State.Despawn;
+                if (despawning < 0f && key.currentState == EnemyKeys.State.Despawn) despawning = Time.time;
                 return !key.enemy.EnemyParent.Spawned;
             }, 330f));
-            Assert.True(left && despawning);
+            Assert.True(left);
+            // The Key despawns itself 0.7 s in, well before the game would (3 s).
+            Assert.InRange(Time.time - despawning, 0.5f, 1.5f);
         }
     }
 }

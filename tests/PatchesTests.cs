@@ -14,7 +14,7 @@ namespace KeysMonster.Tests
         [InlineData(1, false)]
         [InlineData(2, false)]
         [InlineData(3, false)]
-        public void TheKeysJoinOnlyTheirTiersPoolOnceWhenEnabled(int tier, bool enabled)
+        public void TheKeysJoinOnlyTheirTiersPoolWhenEnabled(int tier, bool enabled)
         {
             using var game = new Game($"[Keys]\nEnabled = {enabled}\nDifficultyTier = {tier}\nExtraPackChance = 0\n[CaseOh]\nSpawnChance = 0\n");
             var d = EnemyDirector.instance;
@@ -24,13 +24,19 @@ namespace KeysMonster.Tests
         }
 
         [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void ForcedSpawnAddsAPackToTheFirstLevel(bool force)
+        [InlineData(true, 0, true, true)]
+        [InlineData(false, 0, true, false)]
+        [InlineData(false, 100, true, true)]
+        [InlineData(true, 100, false, false)]
+        public void AnExtraPackJoinsEachLevelWhenForcedOrRolledAndEnabled(bool force, int chance, bool enabled, bool joins)
         {
-            using var game = new Game($"[Keys]\nForceSpawnEveryLevel = {force}\nExtraPackChance = 0\nDifficultyTier = 3\nSwarmSize = 2\n[CaseOh]\nSpawnChance = 0\n");
-            Assert.Equal(force, EnemyDirector.instance.enemyList.Contains(Templates.KeysSetup));
-            Assert.Equal(force ? 2 : 0, game.Keys.Length);
+            using var game = new Game($"[Keys]\nEnabled = {enabled}\nForceSpawnEveryLevel = {force}\nExtraPackChance = {chance}\nDifficultyTier = 3\nSwarmSize = 2\n[CaseOh]\nSpawnChance = 0\n");
+            for (int level = 1; level <= 2; level++)
+            {
+                Assert.Equal(joins, EnemyDirector.instance.enemyList.Contains(Templates.KeysSetup));
+                Assert.Equal(joins ? 2 : 0, game.Keys.Length);
+                game.Do("level");
+            }
         }
 
         [Fact]

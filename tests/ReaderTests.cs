@@ -22,9 +22,12 @@ namespace KeysMonster.Tests
             var ms = new MemoryStream();
             var w = new BinaryWriter(ms);
             int align = channels * bits / 8;
-            w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + data.Length); w.Write(Encoding.ASCII.GetBytes("WAVE"));
-            w.Write(Encoding.ASCII.GetBytes("fmt ")); w.Write(16); w.Write((short)format); w.Write((short)channels);
+            // WAVE_FORMAT_EXTENSIBLE (65534) carries 24 more bytes: its sub-format here is float (3).
+            int fmt = format == 65534 ? 40 : 16;
+            w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(20 + fmt + data.Length); w.Write(Encoding.ASCII.GetBytes("WAVE"));
+            w.Write(Encoding.ASCII.GetBytes("fmt ")); w.Write(fmt); w.Write((short)format); w.Write((short)channels);
             w.Write(rate); w.Write(rate * align); w.Write((short)align); w.Write((short)bits);
+            if (format == 65534) { w.Write((short)22); w.Write((short)bits); w.Write(0); w.Write((short)3); w.Write(new byte[14]); }
             w.Write(Encoding.ASCII.GetBytes("data")); w.Write(data.Length); w.Write(data);
             return ms.ToArray();
         }
@@ -52,6 +55,7 @@ namespace KeysMonster.Tests
         [InlineData(1, 24, new byte[] { 0, 0, 0x80, 0xFF, 0xFF, 0x7F }, new[] { -1f, 8388607 / 8388608f })]
         [InlineData(1, 32, new byte[] { 0, 0, 0, 0x80, 0xFF, 0xFF, 0xFF, 0x7F }, new[] { -1f, 1f })]
         [InlineData(3, 32, new byte[] { 0, 0, 0, 0x3F, 0, 0, 0x80, 0xBE }, new[] { 0.5f, -0.25f })]
+        [InlineData(65534, 32, new byte[] { 0, 0, 0, 0x3F, 0, 0, 0x80, 0xBE }, new[] { 0.5f, -0.25f })]
         public void Wav_DecodesEachSampleFormat(int format, int bits, byte[] data, float[] expected)
         {
             AudioClip clip = WavLoader.Load(Write("a.wav", Wav(format, 1, bits, data)));
@@ -73,13 +77,19 @@ namespace KeysMonster.Tests
         }
 
         [Theory]
-        [InlineData(0, "RIFX")]
-        [InlineData(8, "AVI ")]
-        public void Wav_NotRiffWave_ReturnsNull(int at, string magic)
+        [InlineData(0, "RIFX", 1, "is not a RIFF/WAVE file")]
+        [InlineData(8, "AVI ", 1, "is not a RIFF/WAVE file")]
+        [InlineData(0, "RIFF", 2, "uses an unsupported WAV encoding (format 2)")]
+        public void Wav_NotRiffWaveOrAnUnknownEncoding_ReturnsNullWithItsWarning(int at, string magic, int format, string warning)
         {
-            byte[] bytes = Wav(1, 1, 16, new byte[64]);
+            byte[] bytes = Wav(format, 1, 16, new byte[64]);
             Encoding.ASCII.GetBytes(magic).CopyTo(bytes, at);
-            Assert.Null(WavLoader.Load(Write("x.wav", bytes)));
+            var log = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(log);
+            try { Assert.Null(WavLoader.Load(Write("x.wav", bytes))); }
+            finally { Console.SetOut(console); }
+            Assert.Contains(warning, log.ToString());
         }
 
         // ---- Fire windows ----

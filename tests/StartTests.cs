@@ -51,24 +51,32 @@ namespace KeysMonster.Tests
         }
 
         [Theory]
-        [InlineData(100, true)]
-        [InlineData(0, false)]
-        public void CaseOhComesWhenAKeyNoticesByChance(int chance, bool comes)
+        [InlineData(100, true, true)]
+        [InlineData(0, true, false)]
+        [InlineData(100, false, false)]
+        public void CaseOhComesWhenAKeyNoticesByChanceOnlyWhenEnabled(int chance, bool enabled, bool comes)
         {
-            using var game = new Game(Pack + $"[CaseOh]\nSpawnChance = {chance}\n");
+            using var game = new Game(Pack + $"[CaseOh]\nEnabled = {enabled}\nSpawnChance = {chance}\n[Debug]\nEnableHotkeys = true\n");
             WalkTo(game, game.Keys[0]);
             game.RunUntil(() => game.Keys.Any(k => k.currentState == EnemyKeys.State.Notice), 5f);
             game.Do("run 0.1");
             Assert.Equal(comes, (bool)CaseOhAlly.Current);
+            if (enabled) return;
+            // The summon hotkey forces him in all the same.
+            game.Do("press F10");
+            Assert.True(CaseOhAlly.Current);
         }
 
         [Fact]
-        public void CaseOhDoesNotComeAgainInsideTheCooldown()
+        public void CaseOhLeavesWhenHisTimeIsUpAndDoesNotComeAgainInsideTheCooldown()
         {
-            using var game = new Game(Pack + "[CaseOh]\nSpawnChance = 100\nDuration = 5\nCooldown = 900\n");
+            using var game = new Game("[Keys]\nForceSpawnEveryLevel = true\nBiteDamage = 1\n[CaseOh]\nSpawnChance = 100\nDuration = 5\nCooldown = 900\n");
             WalkTo(game, game.Keys[0]);
             Assert.True(game.RunUntil(() => CaseOhAlly.Current, 5f));
-            Assert.True(game.RunUntil(() => !CaseOhAlly.Current, 10f));
+            // The player lives on, so only Duration sends him away: 5 s, then the 1.3 s leave.
+            Assert.False(game.RunUntil(() => !CaseOhAlly.Current, 4.5f));
+            Assert.True(game.RunUntil(() => !CaseOhAlly.Current, 3f));
+            Assert.False(game.Player.isDisabled);
             CaseOhDirector.OnKeysNotice(game.Player);
             Assert.False(CaseOhAlly.Current);
         }
@@ -88,6 +96,36 @@ namespace KeysMonster.Tests
             Assert.Equal(canKill, health.dead);
             // Without killing, a zap lands only while the health is above the damage: 100, 60, 20.
             if (!canKill) Assert.Equal(20, health.healthCurrent);
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void CaseOhShootsTheGamesOwnEnemiesOnlyWhenTargetingAll(bool all)
+        {
+            using var game = new Game($"[Keys]\nExtraPackChance = 0\nDifficultyTier = 3\n[CaseOh]\nSpawnChance = 0\nTargetAllEnemies = {all}\n[Debug]\nEnableHotkeys = true\n");
+            var enemy = EnemyDirector.instance.enemiesSpawned.Single().Enemy;
+            game.Do(FormattableString.Invariant($"walk {enemy.transform.position.x - 3f} {enemy.transform.position.z}"), "press F10", "run 5");
+            Assert.Equal(all, enemy.Health.healthCurrent < enemy.Health.health);
+        }
+
+        [Fact]
+        public void WithFireWindowsCaseOhFiresOnlyInsideThem()
+        {
+            using var game = new Game(Pack + "SwarmSize = 1\n[CaseOh]\nSpawnChance = 0\n[Debug]\nEnableHotkeys = true\n", prepare: dir =>
+                File.WriteAllText(Path.Combine(dir, "BepInEx", "plugins", "KeysMonster", "sounds", "ally_voice1.txt"), "0.5 - 1"));
+            WalkTo(game, game.Keys[0]);
+            game.Do("press F10");
+            var ally = CaseOhAlly.Current;
+            bool fired = false, outside = false;
+            game.RunUntil(() =>
+            {
+                // The voice clock may run a frame ahead of the firing it decided.
+                fired |= ally.firing;
+                outside |= ally.firing && (ally.VoiceTime < 0.5f || ally.VoiceTime > 1.05f);
+                return false;
+            }, 4f);
+            Assert.True(fired && !outside);
         }
 
         [Theory]
@@ -122,18 +160,29 @@ namespace KeysMonster.Tests
         [Fact]
         public void TheAllysNetworkStateReadsBackTheSameOnTheOtherSide()
         {
-            using var game = new Game("[Debug]\nEnableHotkeys = true\n");
-            game.Do("press F10", "run 1");
+            using var game = new Game(Pack + "SwarmSize = 1\n[CaseOh]\nSpawnChance = 0\nDuration = 5\n[Debug]\nEnableHotkeys = true\n");
+            WalkTo(game, game.Keys[0]);
+            game.Do("press F10");
             var host = CaseOhAlly.Current;
-            var remote = UnityEngine.Object.Instantiate(Templates.AllyPrefab).GetComponent<CaseOhAlly>();
-            var sent = new PhotonStream(true, null);
-            host.OnPhotonSerializeView(sent, default);
-            remote.OnPhotonSerializeView(new PhotonStream(false, sent.ToArray()), default);
-            Assert.Equal(host.transform.position, Game.Get<Vector3>(remote, "netPosition"));
-            Assert.Equal(Game.Get<float>(host, "yaw"), Game.Get<float>(remote, "netYaw"));
-            Assert.Equal(Game.Get<Vector3>(host, "aimPoint"), Game.Get<Vector3>(remote, "aimPoint"));
-            Assert.Equal(host.firing, remote.firing);
-            Assert.Equal(Game.Get<bool>(host, "leaving"), Game.Get<bool>(remote, "leaving"));
+            CaseOhAlly Remote()
+            {
+                var remote = UnityEngine.Object.Instantiate(Templates.AllyPrefab).GetComponent<CaseOhAlly>();
+                var sent = new PhotonStream(true, null);
+                host.OnPhotonSerializeView(sent, default);
+                remote.OnPhotonSerializeView(new PhotonStream(false, sent.ToArray()), default);
+                return remote;
+            }
+            Assert.True(game.RunUntil(() => host.firing, 5f));
+            var firing = Remote();
+            Assert.Equal(host.transform.position, Game.Get<Vector3>(firing, "netPosition"));
+            Assert.Equal(Game.Get<float>(host, "yaw"), Game.Get<float>(firing, "netYaw"));
+            Assert.Equal(Game.Get<Vector3>(host, "aimPoint"), Game.Get<Vector3>(firing, "aimPoint"));
+            Assert.True(firing.firing);
+            Assert.False(Game.Get<bool>(firing, "leaving"));
+            Assert.True(game.RunUntil(() => Game.Get<bool>(host, "leaving"), 6f));
+            var leaving = Remote();
+            Assert.False(leaving.firing);
+            Assert.True(Game.Get<bool>(leaving, "leaving"));
         }
     }
 }

@@ -53,7 +53,17 @@ namespace KeysMonster.Tests
             game.Do(Invariant($"walk {key.Position.x} {key.Position.z}"));
             Assert.True(game.RunUntil(() => key.currentState == EnemyKeys.State.Attack, 10f));
             float rest = Game.Get<Vector3>(visual, "jawRest").y;
-            Assert.True(game.RunUntil(() => jaw.localPosition.y < rest - 0.03f, 1f));
+            // Past the chase's open jaw, the bite snaps it wide open and shut.
+            game.Do("run 0.2");
+            float open = 0f, shut = 1f;
+            game.RunUntil(() =>
+            {
+                if (key.currentState != EnemyKeys.State.Attack) return true;
+                open = Mathf.Max(open, rest - jaw.localPosition.y);
+                shut = Mathf.Min(shut, rest - jaw.localPosition.y);
+                return false;
+            }, 1f);
+            Assert.True(open > 0.05f && shut < 0.01f);
         }
 
         [Theory]

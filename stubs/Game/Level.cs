@@ -272,6 +272,11 @@ internal static class VanillaEnemies
         body.transform.SetParent(enable.transform, false);
         body.AddComponent<Rigidbody>();
         body.AddComponent<EnemyRigidbody>();
+        // As each of the game's enemies has, a center point above the floor to aim at.
+        var center = new GameObject("Center");
+        center.transform.SetParent(body.transform, false);
+        center.transform.localPosition = new Vector3(0f, 0.8f, 0f);
+        controller.GetComponent<Enemy>().CenterTransform = center.transform;
         Resources.Add(EnemyDirector.ResourceFolder + enemyName, root);
         var setup = ScriptableObject.CreateInstance<EnemySetup>();
         setup.name = enemyName;
