@@ -45,7 +45,6 @@ namespace KeysMonster.Example
         {
             var game = new GameObject("Game");
             game.AddComponent<GameManager>().gameMode = multiplayer ? 1 : 0;
-            PhotonNetwork.InRoom = multiplayer;
             game.AddComponent<GameDirector>();
             UnityEngine.Object.DontDestroyOnLoad(game);
             var player = new GameObject("Player").AddComponent<PlayerAvatar>();
@@ -71,7 +70,6 @@ namespace KeysMonster.Example
             new Harmony("host").UnpatchAll();
             EngineLoop.Reset();
             LevelGenerator.LevelNumber = 0;
-            PhotonNetwork.InRoom = false;
             PhotonNetwork.PrefabPool = new DefaultPool();
         }
 

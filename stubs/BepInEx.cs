@@ -27,7 +27,6 @@ namespace BepInEx
     /// <summary>What the loader knows about a loaded plug-in.</summary>
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         /// <summary>Path of the plug-in's DLL.</summary>
         public string Location { get; internal set; }
     }
@@ -58,7 +57,7 @@ namespace BepInEx
                 ?? throw new InvalidOperationException($"{GetType().FullName} has no [BepInPlugin] attribute.");
             // The loader records where it found each plug-in's DLL before it creates the plug-in.
             string location = Bootstrap.Chainloader.PluginLocations.TryGetValue(meta.GUID, out var found) ? found : GetType().Assembly.Location;
-            Info = new PluginInfo { Metadata = meta, Location = location };
+            Info = new PluginInfo { Location = location };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true, meta);
         }
@@ -113,7 +112,7 @@ namespace BepInEx.Configuration
             var old = entries.Find(e => e.Definition == (section, key));
             if (old != null)
                 return old as ConfigEntry<T> ?? throw new ArgumentException($"[{section}] {key} is already bound with another type.");
-            var entry = new ConfigEntry<T>(this, (section, key), defaultValue, description ?? new ConfigDescription(""));
+            var entry = new ConfigEntry<T>((section, key), defaultValue, description ?? new ConfigDescription(""));
             entries.Add(entry);
             if (unbound.Remove((section, key), out var text)) ((IConfigEntry)entry).Load(text);
             Save();
@@ -189,12 +188,10 @@ namespace BepInEx.Configuration
     /// <summary>One bound setting.</summary>
     public sealed class ConfigEntry<T> : IConfigEntry
     {
-        readonly ConfigFile file;
         T value;
 
-        internal ConfigEntry(ConfigFile file, (string, string) definition, T defaultValue, ConfigDescription description)
+        internal ConfigEntry((string, string) definition, T defaultValue, ConfigDescription description)
         {
-            this.file = file;
             Definition = definition;
             DefaultValue = value = defaultValue;
             Description = description;
@@ -204,12 +201,8 @@ namespace BepInEx.Configuration
         public ConfigDescription Description { get; }
         public T DefaultValue { get; }
 
-        /// <summary>Current value; setting it clamps it to the acceptable values and saves the file.</summary>
-        public T Value
-        {
-            get => value;
-            set { this.value = Clamp(value); file.Save(); }
-        }
+        /// <summary>Current value, clamped to the acceptable values.</summary>
+        public T Value => value;
 
 
         T Clamp(T v) => Description.AcceptableValues == null ? v : (T)Description.AcceptableValues.Clamp(v);
@@ -245,7 +238,6 @@ namespace BepInEx.Configuration
     {
         /// <summary>Returns the nearest acceptable value.</summary>
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         /// <summary>The comment line written above the entry in the file.</summary>
         public abstract string ToDescriptionString();
     }
@@ -265,7 +257,6 @@ namespace BepInEx.Configuration
 
         public override object Clamp(object value)
             => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString()
             => $"# Acceptable value range: From {ConfigFile.Format(MinValue)} to {ConfigFile.Format(MaxValue)}";
     }

@@ -15,9 +15,9 @@ namespace ExitGames.Client.Photon
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered }
-    public enum ViewSynchronization { Off, ReliableDeltaCompressed, Unreliable, UnreliableOnChange }
-    public enum OwnershipOption { Fixed, Takeover, Request }
+    public enum RpcTarget { Others, OthersBuffered }
+    public enum ViewSynchronization { UnreliableOnChange }
+    public enum OwnershipOption { Fixed }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class PunRPC : Attribute { }
@@ -89,7 +89,7 @@ namespace Photon.Pun
     /// <summary>Identifies an object across the room and carries its RPCs and observed state.</summary>
     public class PhotonView : MonoBehaviour
     {
-        public enum ObservableSearch { Manual, AutoFindActive, AutoFindAll }
+        public enum ObservableSearch { Manual }
 
         public int ViewID;
         public ViewSynchronization Synchronization;
@@ -112,20 +112,14 @@ namespace Photon.Pun
         }
     }
 
-    /// <summary>A script with quick access to its object's PhotonView.</summary>
-    public class MonoBehaviourPun : MonoBehaviour
-    {
-        private PhotonView view;
-        public PhotonView photonView => view ? view : view = GetComponent<PhotonView>();
-    }
+    /// <summary>Base of a networked object's scripts.</summary>
+    public class MonoBehaviourPun : MonoBehaviour { }
 
     /// <summary>The room. This process is always its master client.</summary>
     public static class PhotonNetwork
     {
         private static int lastViewId = 1000;
 
-        /// <summary>True while this process hosts a networked room.</summary>
-        public static bool InRoom { get; set; }
         public static bool IsMasterClient => true;
         public static Player LocalPlayer { get; } = new Player { IsMasterClient = true };
         public static IPunPrefabPool PrefabPool { get; set; } = new DefaultPool();

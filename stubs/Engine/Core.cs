@@ -14,13 +14,8 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+        DontSave = 52, HideAndDontSave = 61
     }
-
-    /// <summary>Marks a private field as copied by Instantiate.</summary>
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
 
     /// <summary>
     /// Base of every engine object. A destroyed object compares equal to null and tests false, as
@@ -64,18 +59,15 @@ namespace UnityEngine
             else if (obj is Component c) c.transform.root.gameObject.persistent = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false, default, default);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false, default, default);
+        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, false, default, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-            => Instantiate(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-            => Instantiate(original, parent, true, position, rotation);
+            => Instantiate(original, true, position, rotation);
 
         /// <summary>
         /// Copies a whole hierarchy. References inside it point at the copies; references to
         /// anything outside it (assets, other objects) are kept. The copy wakes up if it is active.
         /// </summary>
-        private static T Instantiate<T>(T original, Transform parent, bool place, Vector3 position, Quaternion rotation) where T : Object
+        private static T Instantiate<T>(T original, bool place, Vector3 position, Quaternion rotation) where T : Object
         {
             if (IsDead(original)) throw new ArgumentException("The object to instantiate is null.");
             GameObject source = original is GameObject g ? g : ((Component)(Object)original).gameObject;
@@ -88,7 +80,6 @@ namespace UnityEngine
                 clone.name = source.name + "(Clone)";
                 foreach (var pair in map.ToList())
                     if (pair.Key is Component oc && pair.Key is not Transform) Cloner.CopyFields(oc, (Component)pair.Value, map);
-                clone.transform.SetParent(parent, false);
                 if (place) { clone.transform.position = position; clone.transform.rotation = rotation; }
             }
             finally { EngineLoop.building--; }
@@ -97,7 +88,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Copies the fields the engine would serialize: public ones and [SerializeField] ones.</summary>
+    /// <summary>Copies the fields the engine would serialize: public ones and the engine's own property values.</summary>
     internal static class Cloner
     {
         private static readonly HashSet<Type> EngineBases = new HashSet<Type>
@@ -112,19 +103,13 @@ namespace UnityEngine
         }
 
         private static bool Serialized(FieldInfo f)
-            => !f.IsNotSerialized && !f.IsInitOnly && (f.IsPublic || f.IsDefined(typeof(SerializeField))
+            => !f.IsNotSerialized && !f.IsInitOnly && (f.IsPublic
                || f.Name.EndsWith("k__BackingField", StringComparison.Ordinal) && f.DeclaringType.Namespace?.StartsWith("UnityEngine") == true);
 
         private static object Copy(object v, Dictionary<object, object> map)
         {
             if (v == null || v is string || v.GetType().IsValueType) return v;
             if (v is Object) return map.TryGetValue(v, out var mapped) ? mapped : v;
-            if (v is Array a)
-            {
-                var arr = Array.CreateInstance(a.GetType().GetElementType(), a.Length);
-                for (int i = 0; i < a.Length; i++) arr.SetValue(Copy(a.GetValue(i), map), i);
-                return arr;
-            }
             if (v is IList list && v.GetType().IsGenericType)
             {
                 var copy = (IList)Activator.CreateInstance(v.GetType());
@@ -167,7 +152,6 @@ namespace UnityEngine
         public Transform transform => (Transform)components[0];
         public bool activeSelf => activeSelfFlag;
         public bool activeInHierarchy => !destroyed && activeSelfFlag && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public GameObject gameObject => this;
 
         public void SetActive(bool value)
         {
@@ -216,7 +200,6 @@ namespace UnityEngine
         public T[] GetComponents<T>() => components.Where(c => c is T && !c.destroyed).Cast<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
 
         internal GameObject CloneStructure(Dictionary<object, object> map)
         {
@@ -272,7 +255,6 @@ namespace UnityEngine
         public T GetComponent<T>() => owner.GetComponent<T>();
         public T[] GetComponents<T>() => owner.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
     }
 
@@ -364,38 +346,20 @@ namespace UnityEngine
         public virtual bool isDone => true;
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
-
     /// <summary>A running routine; it waits on whatever it last yielded.</summary>
     public sealed class Coroutine : YieldInstruction
     {
-        private readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+        private readonly IEnumerator routine;
         private object waiting;
-        private float resumeAt;
         internal bool done;
 
-        internal Coroutine(IEnumerator routine) { stack.Push(routine); }
+        internal Coroutine(IEnumerator routine) { this.routine = routine; }
 
         internal void Step()
         {
-            if (waiting is AsyncOperation op && !op.isDone) return;
-            if (waiting is WaitForSeconds && Time.time < resumeAt) return;
-            if (waiting is Coroutine other && !other.done) return;
-            waiting = null;
-            while (stack.Count > 0)
-            {
-                var top = stack.Peek();
-                if (!top.MoveNext()) { stack.Pop(); continue; }
-                if (top.Current is IEnumerator nested) { stack.Push(nested); continue; }
-                waiting = top.Current;
-                if (waiting is WaitForSeconds w) resumeAt = Time.time + w.seconds;
-                return;
-            }
-            done = true;
+            if (done || waiting is AsyncOperation op && !op.isDone) return;
+            if (routine.MoveNext()) waiting = routine.Current;
+            else done = true;
         }
     }
 
@@ -488,7 +452,7 @@ namespace UnityEngine
             return default;
         }
 
-        public new T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();
             void Walk(Transform t)
@@ -519,7 +483,7 @@ namespace UnityEngine
         internal static bool inFixedStep;
         public static float time { get; internal set; }
         public static float deltaTime => inFixedStep ? fixedDeltaTime : frameDelta;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedDeltaTime { get; } = 0.02f;
     }
 
     /// <summary>

@@ -10,7 +10,7 @@ namespace UnityEngine
     using StbImageSharp;
 
     /// <summary>Kinds of encoded audio a web request can decode.</summary>
-    public enum AudioType { UNKNOWN, WAV, OGGVORBIS, MPEG }
+    public enum AudioType { WAV, OGGVORBIS, MPEG }
 
     /// <summary>Sampled audio held in memory as interleaved floats.</summary>
     public sealed class AudioClip : Object
@@ -62,7 +62,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public float spatialBlend { get; set; }
         public bool isPlaying { get; private set; }
         /// <summary>Playback position in seconds.</summary>
         public float time { get; set; }
@@ -99,14 +98,13 @@ namespace UnityEngine
 
     public enum TextureFormat { RGBA32 = 4 }
 
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureWrapMode { Repeat }
 
-    /// <summary>Base of all textures: a size and a wrap mode.</summary>
+    /// <summary>Base of all textures: a width; a wrap mode is accepted and ignored.</summary>
     public class Texture : Object
     {
         public int width { get; protected set; }
-        public int height { get; protected set; }
-        public TextureWrapMode wrapMode { get; set; }
+        public TextureWrapMode wrapMode { set { } }
     }
 
     /// <summary>A 2D texture whose pixels are kept on the CPU until it is made non-readable.</summary>
@@ -137,7 +135,6 @@ namespace UnityEngine
         internal void Replace(int w, int h, Color[] px)
         {
             width = w;
-            height = h;
             pixels = px;
         }
 
@@ -190,7 +187,7 @@ namespace UnityEngine.Networking
     /// <summary>A request for an audio file. Only file:// URIs are served; the file is decoded inside SendWebRequest.</summary>
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { Success, ConnectionError, DataProcessingError }
 
         readonly AudioType audioType;
         internal AudioClip clip;
@@ -296,10 +293,7 @@ namespace UnityEngine.Networking
     }
 
     /// <summary>The operation a coroutine yields on while a request runs; here it is always done.</summary>
-    public class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        public override bool isDone => true;
-    }
+    public class UnityWebRequestAsyncOperation : AsyncOperation { }
 
     /// <summary>Makes requests for audio files.</summary>
     public static class UnityWebRequestMultimedia

@@ -11,15 +11,13 @@ namespace UnityEngine
 {
     public enum LightType { Spot, Directional, Point, Area }
     public enum LightShadows { None, Hard, Soft }
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    public enum ForceMode { Impulse = 1 }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
     [Flags]
     public enum RigidbodyConstraints
     {
-        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8,
-        FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
-        FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
+        None = 0, FreezeRotationX = 16, FreezeRotationZ = 64
     }
 
     /// <summary>Triangles with per-vertex normals and UVs.</summary>
@@ -121,7 +119,6 @@ namespace UnityEngine
         public bool receiveShadows = true;
         private MaterialPropertyBlock block;
 
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties;
     }
 
@@ -130,7 +127,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public sealed class Light : Behaviour
@@ -147,7 +143,6 @@ namespace UnityEngine
         public int playCount;
         public bool isPlaying => playCount > 0;
         public void Play() => playCount++;
-        public void Stop() { }
     }
 
     /// <summary>A body whose pose is its transform's. Forces change its velocity; nothing integrates it.</summary>
@@ -158,20 +153,10 @@ namespace UnityEngine
         public RigidbodyConstraints constraints;
         public Vector3 velocity, angularVelocity;
 
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public Quaternion rotation => transform.rotation;
         public void MoveRotation(Quaternion r) => transform.rotation = r;
 
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            switch (mode)
-            {
-                case ForceMode.Impulse: velocity += force / mass; break;
-                case ForceMode.VelocityChange: velocity += force; break;
-                case ForceMode.Acceleration: velocity += force * Time.fixedDeltaTime; break;
-                default: velocity += force * (Time.fixedDeltaTime / mass); break;
-            }
-        }
+        public void AddForce(Vector3 force, ForceMode mode) => velocity += force / mass;
     }
 
     public struct RaycastHit
@@ -179,7 +164,6 @@ namespace UnityEngine
         public Vector3 point, normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider ? collider.transform : null;
     }
 
     /// <summary>A solid shape that rays and lines can hit.</summary>
@@ -199,7 +183,7 @@ namespace UnityEngine
     public static class LayerMask
     {
         private static readonly string[] names =
-            { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Player", "PhysGrabObject", "StaticGrabObject", "Enemy", "Triggers" };
+            { "Default", "", "", "", "", "", "", "", "", "", "StaticGrabObject" };
 
         public static int NameToLayer(string name) => Array.IndexOf(names, name);
 
@@ -286,21 +270,19 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
         public static void LogError(object message) => Console.WriteLine(message);
     }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum IndexFormat { UInt16, UInt32 }
+    public enum ShadowCastingMode { Off, On }
+    public enum IndexFormat { UInt32 = 1 }
 }
 
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
 
     /// <summary>A list of listeners to call. Listeners added at run time are not copied by Instantiate.</summary>
     [Serializable]
@@ -309,14 +291,6 @@ namespace UnityEngine.Events
         [NonSerialized] private List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => listeners.Add(call);
         public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0>
-    {
-        [NonSerialized] private List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
-        public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-        public void Invoke(T0 arg) { foreach (var l in listeners.ToArray()) l(arg); }
     }
 }
 
@@ -338,7 +312,7 @@ namespace UnityEngine.InputSystem
     /// <summary>The keyboard. The host presses a key with Press; it reads as pressed for the next frame.</summary>
     public sealed class Keyboard
     {
-        public static Keyboard current { get; set; } = new Keyboard();
+        public static Keyboard current { get; } = new Keyboard();
         private readonly Dictionary<Key, KeyControl> keys = new Dictionary<Key, KeyControl>();
         private readonly HashSet<Key> pending = new HashSet<Key>();
 
@@ -362,7 +336,7 @@ namespace UnityEngine.InputSystem
 
 namespace UnityEngine.AI
 {
-    public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
+    public enum NavMeshPathStatus { PathComplete, PathInvalid }
 
     public struct NavMeshHit
     {
@@ -387,7 +361,6 @@ namespace UnityEngine.AI
     public sealed class NavMeshAgent : Behaviour
     {
         public int agentTypeID;
-        public float speed = 3.5f, acceleration = 8f, angularSpeed = 120f;
     }
 
     /// <summary>The walkable surface: the top faces of the boxes the level registers with AddWalkable.</summary>

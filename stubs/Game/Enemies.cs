@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Events;
 
-public enum EnemyState { None, Spawn, Roaming, Stunned, Despawn }
+public enum EnemyState { None, Spawn, Stunned, Despawn }
 
 /// <summary>
 /// The root of a spawned enemy. Its child "Enable" is switched on while the enemy is in the level;
@@ -299,13 +299,10 @@ public class EnemyNavMeshAgent : MonoBehaviour
 /// <summary>Hops the enemy a metre toward a direction when it is stuck.</summary>
 public class EnemyJump : MonoBehaviour
 {
-    public int jumps;
-
     public void StuckTrigger(Vector3 direction)
     {
         direction.y = 0f;
         if (direction.sqrMagnitude < 1e-4f) return;
-        jumps++;
         if (NavMesh.SamplePosition(transform.position + direction.normalized, out var hit, 2f, NavMesh.AllAreas))
             transform.position = hit.position;
     }
@@ -334,7 +331,7 @@ public class HurtCollider : MonoBehaviour
 
 public class AudioManager
 {
-    public enum AudioType { Default, Enemy, Ambience, MaterialImpact }
+    public enum AudioType { Enemy }
 }
 
 /// <summary>A set of clips with volume and pitch settings, played once at a spot or looped on a source.</summary>
@@ -362,7 +359,6 @@ public class Sound
         source.clip = clip;
         source.volume = (Volume + UnityEngine.Random.Range(-VolumeRandom, VolumeRandom)) * volumeMultiplier;
         source.pitch = Pitch + UnityEngine.Random.Range(-PitchRandom, PitchRandom);
-        source.spatialBlend = SpatialBlend;
         source.Play();
         UnityEngine.Object.Destroy(go, clip.length / Mathf.Max(0.01f, source.pitch) + 0.1f);
         return source;

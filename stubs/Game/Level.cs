@@ -16,9 +16,6 @@ public class PlayerAvatar : MonoBehaviour
     public bool isDisabled;
     public int health = 100;
     public PhotonView photonView;
-    /// <summary>Where something drew the player's eyes last, and for how long.</summary>
-    public Vector3 eyesTarget;
-    public float eyesTimer;
 
     private void Awake()
     {
@@ -26,8 +23,6 @@ public class PlayerAvatar : MonoBehaviour
         photonView = GetComponent<PhotonView>() ?? gameObject.AddComponent<PhotonView>();
         PhotonNetwork.AllocateViewID(photonView);
     }
-
-    private void Update() => eyesTimer -= Time.deltaTime;
 
     public void Hurt(int damage)
     {
@@ -42,16 +37,10 @@ public class PlayerAvatar : MonoBehaviour
     }
 }
 
-/// <summary>Shakes the camera with a strength that fades with distance; nothing is drawn here.</summary>
+/// <summary>Shakes the camera; nothing is drawn here, so a shake does nothing.</summary>
 public class CameraShake
 {
-    public float lastStrength;
-    public void ShakeDistance(float strength, float distanceMin, float distanceMax, Vector3 position, float time)
-    {
-        var player = PlayerAvatar.instance;
-        float d = player ? Vector3.Distance(player.transform.position, position) : distanceMax;
-        lastStrength = strength * (1f - Mathf.InverseLerp(distanceMin, distanceMax, d));
-    }
+    public void ShakeDistance(float strength, float distanceMin, float distanceMax, Vector3 position, float time) { }
 }
 
 public class GameDirector : MonoBehaviour
@@ -315,11 +304,8 @@ public static class SemiFunc
     public static PlayerAvatar PlayerAvatarGetFromPhotonID(int viewId)
         => GameDirector.instance.PlayerList.FirstOrDefault(p => p && p.photonView.ViewID == viewId);
 
-    public static void PlayerEyesOverride(PlayerAvatar player, Vector3 position, float time, GameObject obj)
-    {
-        player.eyesTarget = position;
-        player.eyesTimer = time;
-    }
+    /// <summary>Nothing in the stand-in game reads where a player looks.</summary>
+    public static void PlayerEyesOverride(PlayerAvatar player, Vector3 position, float time, GameObject obj) { }
 
     private static IEnumerable<LevelPoint> Points => LevelGenerator.Instance ? LevelGenerator.Instance.LevelPathPoints.Where(p => p) : Enumerable.Empty<LevelPoint>();
 
