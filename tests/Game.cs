@@ -55,6 +55,9 @@ namespace KeysMonster.Tests
             foreach (string line in lines) Host.Execute(line);
         }
 
+        /// <summary>Walks the player to a metre from the Key.</summary>
+        public void WalkTo(EnemyKeys key) => Do(FormattableString.Invariant($"walk {key.Position.x} {key.Position.z - 1f}"));
+
         /// <summary>Sets a value in the config file, as a player edits it.</summary>
         public void SetConfig(string key, string value)
             => File.WriteAllLines(ConfigPath, File.ReadAllLines(ConfigPath).Select(l => l.StartsWith(key + " =") ? $"{key} = {value}" : l));

@@ -56,7 +56,7 @@ namespace KeysMonster.Tests
             Assert.True(game.RunUntil(() => key.currentState == EnemyKeys.State.Idle, 3f));
             Assert.Equal(EnemyKeys.State.Idle, AfterStun());
 
-            game.Do(FormattableString.Invariant($"walk {key.Position.x} {key.Position.z - 1f}"));
+            game.WalkTo(key);
             Assert.True(game.RunUntil(() => key.currentState == EnemyKeys.State.Chase, 5f));
             Assert.Equal(EnemyKeys.State.Chase, AfterStun());
             // Out of its sight and reach, the chase runs its 12 s out.

@@ -12,9 +12,6 @@ namespace KeysMonster.Tests
     {
         const string Pack = "[Keys]\nForceSpawnEveryLevel = true\n";
 
-        static void WalkTo(Game game, EnemyKeys key)
-            => game.Do(FormattableString.Invariant($"walk {key.Position.x} {key.Position.z - 1f}"));
-
         [Fact]
         public void PluginLoadsAndWritesItsConfig()
         {
@@ -43,7 +40,7 @@ namespace KeysMonster.Tests
         {
             using var game = new Game(Pack + "[CaseOh]\nSpawnChance = 0\n");
             var key = game.Keys[0];
-            WalkTo(game, key);
+            game.WalkTo(key);
             Assert.True(game.RunUntil(() => key.currentState == EnemyKeys.State.Notice, 5f));
             Assert.Contains("[sound] keys_chant1", game.Output);
             Assert.True(game.RunUntil(() => game.Player.health < 100, 10f));
@@ -57,7 +54,7 @@ namespace KeysMonster.Tests
         public void CaseOhComesWhenAKeyNoticesByChanceOnlyWhenEnabled(int chance, bool enabled, bool comes)
         {
             using var game = new Game(Pack + $"[CaseOh]\nEnabled = {enabled}\nSpawnChance = {chance}\n[Debug]\nEnableHotkeys = true\n");
-            WalkTo(game, game.Keys[0]);
+            game.WalkTo(game.Keys[0]);
             game.RunUntil(() => game.Keys.Any(k => k.currentState == EnemyKeys.State.Notice), 5f);
             game.Do("run 0.1");
             Assert.Equal(comes, (bool)CaseOhAlly.Current);
@@ -71,7 +68,7 @@ namespace KeysMonster.Tests
         public void CaseOhLeavesWhenHisTimeIsUpAndDoesNotComeAgainInsideTheCooldown()
         {
             using var game = new Game("[Keys]\nForceSpawnEveryLevel = true\nBiteDamage = 1\n[CaseOh]\nSpawnChance = 100\nDuration = 5\nCooldown = 900\n");
-            WalkTo(game, game.Keys[0]);
+            game.WalkTo(game.Keys[0]);
             Assert.True(game.RunUntil(() => CaseOhAlly.Current, 5f));
             // The player lives on, so only Duration sends him away: 5 s, then the 1.3 s leave.
             Assert.False(game.RunUntil(() => !CaseOhAlly.Current, 4.5f));
@@ -89,7 +86,7 @@ namespace KeysMonster.Tests
             using var game = new Game(Pack + $"SwarmSize = 1\nBiteDamage = 1\n[CaseOh]\nSpawnChance = 0\nRayGunDamage = 40\nRayGunCanKill = {canKill}\n[Debug]\nEnableHotkeys = true\n");
             var key = game.Keys[0];
             var health = key.enemy.Health;
-            WalkTo(game, key);
+            game.WalkTo(key);
             game.Do("press F10");
             Assert.True(game.RunUntil(() => key.IsStunnedVisual, 8f));
             game.RunUntil(() => health.dead, 15f);
@@ -114,7 +111,7 @@ namespace KeysMonster.Tests
         {
             using var game = new Game(Pack + "SwarmSize = 1\n[CaseOh]\nSpawnChance = 0\n[Debug]\nEnableHotkeys = true\n", prepare: dir =>
                 File.WriteAllText(Path.Combine(dir, "BepInEx", "plugins", "KeysMonster", "sounds", "ally_voice1.txt"), "0.5 - 1"));
-            WalkTo(game, game.Keys[0]);
+            game.WalkTo(game.Keys[0]);
             game.Do("press F10");
             var ally = CaseOhAlly.Current;
             bool fired = false, outside = false;
@@ -161,7 +158,7 @@ namespace KeysMonster.Tests
         public void TheAllysNetworkStateReadsBackTheSameOnTheOtherSide()
         {
             using var game = new Game(Pack + "SwarmSize = 1\n[CaseOh]\nSpawnChance = 0\nDuration = 5\n[Debug]\nEnableHotkeys = true\n");
-            WalkTo(game, game.Keys[0]);
+            game.WalkTo(game.Keys[0]);
             game.Do("press F10");
             var host = CaseOhAlly.Current;
             CaseOhAlly Remote()
