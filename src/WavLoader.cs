@@ -60,8 +60,9 @@ namespace KeysMonster
                         break;
                     }
 
-                    // Chunks are padded to an even length, so an odd size skips one extra byte.
-                    i = content + size + (size & 1);
+                    // Chunks are padded to an even length, so an odd size skips one extra byte. A
+                    // negative size runs past the end of the file, so the walk ends there.
+                    i = size < 0 ? b.Length : content + size + (size & 1);
                 }
 
                 if (dataOffset < 0 || channels < 1 ||
