@@ -93,15 +93,13 @@ namespace KeysMonster.Tests
         }
 
         [Fact]
-        public void Wav_ChunkWithNegativeSize_ReturnsNullInsteadOfHanging()
+        public async System.Threading.Tasks.Task Wav_ChunkWithNegativeSize_ReturnsNullInsteadOfHanging()
         {
-            // A LIST chunk whose size field is -8, between the fmt and data chunks.
+            // A LIST chunk whose size field is -8, between the fmt and data chunks; a hang times out.
             byte[] wav = Wav(1, 1, 16, new byte[64]);
             byte[] list = Encoding.ASCII.GetBytes("LIST").Concat(BitConverter.GetBytes(-8)).ToArray();
             string path = Write("n.wav", wav.Take(36).Concat(list).Concat(wav.Skip(36)).ToArray());
-            var load = System.Threading.Tasks.Task.Run(() => WavLoader.Load(path));
-            Assert.True(load.Wait(TimeSpan.FromSeconds(5)), "the loader did not return");
-            Assert.Null(load.Result);
+            Assert.Null(await System.Threading.Tasks.Task.Run(() => WavLoader.Load(path)).WaitAsync(TimeSpan.FromSeconds(5)));
         }
 
         // ---- Fire windows ----
