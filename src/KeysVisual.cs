@@ -31,9 +31,9 @@ namespace KeysMonster
             var rootGo = new GameObject("Keys Visual");
             var root = rootGo.transform;
             root.SetParent(meshParent, false);
-            var parentScale0 = meshParent.localScale;
+            var parentScale = meshParent.localScale;
             root.localRotation = Quaternion.Inverse(meshParent.localRotation);
-            root.localScale = new Vector3(1f / parentScale0.x, 1f / parentScale0.y, 1f / parentScale0.z);
+            root.localScale = new Vector3(1f / parentScale.x, 1f / parentScale.y, 1f / parentScale.z);
             // With the parent at (0,1,0), scale 2 and no rotation, the root's local position is
             // (0,-0.5,0), which the parent's scale turns back into -1.
             root.localPosition = Vector3.Scale(root.localScale,
@@ -230,42 +230,42 @@ namespace KeysMonster
             body.localScale = Vector3.one * Mathf.Max(0.001f, scale + popOvershoot);
 
             // --- bopping: the whole point of the thing
-            float chase = Mathf.Clamp01(speed / 1.5f);
+            float movement = Mathf.Clamp01(speed / 1.5f);
             // Alert states bob at the full rate. Movement alone reaches at most 0.6, at 1.5
             // units/s or faster.
-            float bopRate = alert ? 1f : chase * 0.6f;
+            float bopRate = alert ? 1f : movement * 0.6f;
             // Phase speed runs from 2.4 to 9.5 rad/s. At bopRate 0.6 it is about 6.7 rad/s.
             bopPhase += dt * Mathf.Lerp(2.4f, 9.5f, bopRate);
 
             float bob = Mathf.Sin(bopPhase) * Mathf.Lerp(0.05f, 0.17f, bopRate);
             float sway = Mathf.Sin(bopPhase * 0.5f) * Mathf.Lerp(2f, 7f, bopRate);
-            float pitch = 0f, roll = Mathf.Lerp(0f, 7f, chase), yawOff = 0f;
+            float thrust = 0f, lean = Mathf.Lerp(0f, 7f, movement), lift = 0f;
 
             if (stunned)
             {
-                yawOff = -0.18f;
+                lift = -0.18f;
                 bob = Mathf.Sin(t * 19f) * 0.02f;
                 sway = Mathf.Sin(t * 16f) * 14f;
-                roll = Mathf.Sin(t * 11f) * 9f;
+                lean = Mathf.Sin(t * 11f) * 9f;
             }
             else if (state == EnemyKeys.State.Attack)
             {
                 float lunge = Mathf.Max(0f, Mathf.Sin(t * 11f));
-                pitch = lunge * 0.3f;
-                roll = 6f + lunge * 20f;
+                thrust = lunge * 0.3f;
+                lean = 6f + lunge * 20f;
             }
             else if (state == EnemyKeys.State.Notice)
             {
-                yawOff = 0.12f;
+                lift = 0.12f;
                 sway += Mathf.Sin(t * 31f) * 4f;
-                roll = -6f;
+                lean = -6f;
             }
 
-            // yawOff and bob move the body along local y, while pitch pushes it along local z.
-            var bodyPos = new Vector3(0f, yawOff + bob, pitch);
+            // lift and bob move the body along local y, while thrust pushes it along local z.
+            var bodyPos = new Vector3(0f, lift + bob, thrust);
             body.localPosition = Vector3.Lerp(body.localPosition, bodyPos, 1f - Mathf.Exp(-16f * dt));
             body.localRotation = Quaternion.Slerp(body.localRotation,
-                Quaternion.Euler(roll, 0f, sway), 1f - Mathf.Exp(-12f * dt));
+                Quaternion.Euler(lean, 0f, sway), 1f - Mathf.Exp(-12f * dt));
 
             // Anger reaches full in a third of a second, and being stunned drains it.
             anger = Mathf.MoveTowards(anger, alert && !stunned ? 1f : 0f, dt * 3f);
