@@ -52,19 +52,19 @@ internal static class CaseOhBuilder
         trim.Cylinder(new Vector3(0.21f, 0.38f, 0f), new Vector3(0.21f, 0.44f, 0f), 0.185f, 0.185f, 12, true);
         trim.BuildObject("Suit Trim", visual, Assets.SuitOrange);
 
-        var orange = new MeshBuilder();
-        orange.Sphere(new Vector3(0, 1.71f, 0.16f), new Vector3(0.235f, 0.19f, 0.17f), 16, 10);
-        orange.BuildObject("Visor", visual, Assets.Visor);
+        var visor = new MeshBuilder();
+        visor.Sphere(new Vector3(0, 1.71f, 0.16f), new Vector3(0.235f, 0.19f, 0.17f), 16, 10);
+        visor.BuildObject("Visor", visual, Assets.Visor);
 
         // back thrusters
-        var limegreen = new MeshBuilder();
-        limegreen.Sphere(new Vector3(-0.16f, 0.72f, -0.48f), new Vector3(0.075f, 0.05f, 0.075f), 10, 6);
-        limegreen.Sphere(new Vector3(0.16f, 0.72f, -0.48f), new Vector3(0.075f, 0.05f, 0.075f), 10, 6);
-        NoShadows(limegreen.BuildObject("Thrusters", visual, Assets.GunGlow));
+        var thrusters = new MeshBuilder();
+        thrusters.Sphere(new Vector3(-0.16f, 0.72f, -0.48f), new Vector3(0.075f, 0.05f, 0.075f), 10, 6);
+        thrusters.Sphere(new Vector3(0.16f, 0.72f, -0.48f), new Vector3(0.075f, 0.05f, 0.075f), 10, 6);
+        NoShadows(thrusters.BuildObject("Thrusters", visual, Assets.GunGlow));
 
         // arm + ray gun
-        var armArm = new GameObject("Gun Arm");
-        var gunArm = armArm.transform;
+        var gunArmGo = new GameObject("Gun Arm");
+        var gunArm = gunArmGo.transform;
         gunArm.SetParent(visual, false);
         gunArm.localPosition = new Vector3(0.5f, 1.3f, 0);
         // The same rotation Present uses as the rest pose, so the arm starts at rest.

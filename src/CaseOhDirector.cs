@@ -57,14 +57,14 @@ namespace KeysMonster
 
             GameObject ally;
             if (GameManager.Multiplayer())
-                ally = PhotonNetwork.InstantiateRoomObject("KeysMonster/CaseOh Ally", where, rotation);
+                ally = PhotonNetwork.InstantiateRoomObject(Templates.AllyPath, where, rotation);
             else
                 ally = UnityEngine.Object.Instantiate(Templates.AllyPrefab, where, rotation);
 
             if (!ally) return false;
 
-            var ca = ally.GetComponent<CaseOhAlly>();
-            if (ca) ca.followPlayer = player;
+            var caseOh = ally.GetComponent<CaseOhAlly>();
+            if (caseOh) caseOh.followPlayer = player;
 
             // The cooldown counts from the summon. Example: duration 60 plus cooldown 120 means no
             // new roll for 180 s.
@@ -102,12 +102,12 @@ namespace KeysMonster
             // the player are rejected. The first walkable spot is kept as a fallback, and the
             // first one with a clear 1.2 m-high sight line wins.
             Vector3 around = player.transform.position;
-            Vector3 back = player.transform.forward;
-            back.y = 0f;
+            Vector3 facing = player.transform.forward;
+            facing.y = 0f;
             // Looking straight up or down flattens the forward vector to almost zero, so world
             // forward is used instead.
-            if (back.sqrMagnitude < 0.01f) back = Vector3.forward;
-            back.Normalize();
+            if (facing.sqrMagnitude < 0.01f) facing = Vector3.forward;
+            facing.Normalize();
 
             var filter = Filter();
             int mask = WorldMask();
@@ -118,7 +118,7 @@ namespace KeysMonster
             {
                 float spread = attempt < 6 ? 70f : 180f;
                 float angle = UnityEngine.Random.Range(-spread, spread);
-                Vector3 dir = Quaternion.Euler(0f, angle, 0f) * back;
+                Vector3 dir = Quaternion.Euler(0f, angle, 0f) * facing;
                 Vector3 wanted = around + dir * UnityEngine.Random.Range(2.2f, 3.6f);
 
                 if (!NavMesh.SamplePosition(wanted, out NavMeshHit hit, 1.5f, filter)) continue;
