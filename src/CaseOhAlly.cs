@@ -423,10 +423,10 @@ public class CaseOhAlly : MonoBehaviourPun, IPunObservable
         var pos = transform.position;
         // followPlayer is set here, because HostUpdate returns early when it is missing.
         var playerPos = followPlayer.transform.position;
-        var fromPlayer = playerPos - pos;
-        var verticalGap = Mathf.Abs(fromPlayer.y);
-        fromPlayer.y = 0f;
-        var dist = fromPlayer.magnitude;
+        var toPlayer = playerPos - pos;
+        var verticalGap = Mathf.Abs(toPlayer.y);
+        toPlayer.y = 0f;
+        var dist = toPlayer.magnitude;
 
         // Teleport next to the player when more than 22 m away horizontally, more than 6 m apart
         // vertically, or after 2.5 s with no path.
@@ -450,8 +450,8 @@ public class CaseOhAlly : MonoBehaviourPun, IPunObservable
             if (moving)
             {
                 // Head for a spot a little way from the player, on his own side of them.
-                var forward = -fromPlayer;
-                var dir = forward.sqrMagnitude > 0.01f ? forward.normalized : Vector3.back;
+                var awayFromPlayer = -toPlayer;
+                var dir = awayFromPlayer.sqrMagnitude > 0.01f ? awayFromPlayer.normalized : Vector3.back;
                 var lead = playerPos + dir * 2.3f;
                 var filter = CaseOhDirector.Filter();
                 // Both ends are snapped onto the navmesh (2 m and 2.5 m) first. Partial paths are
@@ -478,18 +478,18 @@ public class CaseOhAlly : MonoBehaviourPun, IPunObservable
                 stuckTimer = 0f;
                 // 7.5 m/s beyond 8 m, otherwise 4.6 m/s. At 60 fps that is about 0.125 m or 0.077
                 // m per frame.
-                var speed = (dist > 8f ? 7.5f : 4.6f) * dt;
+                var step = (dist > 8f ? 7.5f : 4.6f) * dt;
                 var to = corners[cornerIndex] - pos;
                 // Land exactly on the corner when this frame's step would reach it, so he never
                 // overshoots.
-                if (to.magnitude <= speed)
+                if (to.magnitude <= step)
                 {
                     pos = corners[cornerIndex];
                     cornerIndex++;
                 }
                 else
                 {
-                    pos += to.normalized * speed;
+                    pos += to.normalized * step;
                 }
                 travel = to;
             }
@@ -637,8 +637,8 @@ public class CaseOhAlly : MonoBehaviourPun, IPunObservable
 
         if (muzzleLight)
         {
-            var target = availableAndFiring ? 2.2f + Mathf.Sin(t * 47f) * 0.6f : 0f;
-            muzzleLight.intensity = Mathf.Lerp(muzzleLight.intensity, target, 1f - Mathf.Exp(-20f * dt));
+            var intensity = availableAndFiring ? 2.2f + Mathf.Sin(t * 47f) * 0.6f : 0f;
+            muzzleLight.intensity = Mathf.Lerp(muzzleLight.intensity, intensity, 1f - Mathf.Exp(-20f * dt));
         }
 
         // The looped zap sound plays only for burst firing, every 0.33 s to match the host's zaps.
