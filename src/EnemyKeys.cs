@@ -157,17 +157,17 @@ namespace KeysMonster
             }
 
             // A missing config entry falls back to full volume.
-            float v = Plugin.KeysVolume != null ? Plugin.KeysVolume.Value : 1f;
-            sfxChant = Assets.MakeSound(Assets.Chant, 0.8f * v, 1.00f, 0.04f, 1.8f);
+            float volume = Plugin.KeysVolume != null ? Plugin.KeysVolume.Value : 1f;
+            sfxChant = Assets.MakeSound(Assets.Chant, 0.8f * volume, 1.00f, 0.04f, 1.8f);
             // An empty Call or Whisper clip set falls back to another clip set, so those sounds
             // are never built from an empty array.
-            sfxCall = Assets.MakeSound(Assets.Call.Length > 0 ? Assets.Call : Assets.Chant, 0.7f * v, 1.00f, 0.08f, 1.6f);
-            sfxWhisper = Assets.MakeSound(Assets.Whisper.Length > 0 ? Assets.Whisper : Assets.Call, 0.4f * v, 0.97f, 0.12f, 1.1f);
-            sfxBite = Assets.MakeSound(Assets.Bite, 0.55f * v, 1.00f, 0.12f, 1.0f);
-            sfxHurt = Assets.MakeSound(Assets.Hurt, 0.6f * v, 1.0f, 0.1f, 1.2f);
-            sfxDeath = Assets.MakeSound(Assets.Death, 0.75f * v, 1.0f, 0.06f, 1.5f);
-            sfxSpawn = Assets.MakeSound(Assets.Spawn, 0.5f * v, 1.0f, 0.08f, 1.2f);
-            sfxJingle = Assets.MakeSound(Assets.Jingle, 0.32f * v, 1.0f, 0.05f, 1f);
+            sfxCall = Assets.MakeSound(Assets.Call.Length > 0 ? Assets.Call : Assets.Chant, 0.7f * volume, 1.00f, 0.08f, 1.6f);
+            sfxWhisper = Assets.MakeSound(Assets.Whisper.Length > 0 ? Assets.Whisper : Assets.Call, 0.4f * volume, 0.97f, 0.12f, 1.1f);
+            sfxBite = Assets.MakeSound(Assets.Bite, 0.55f * volume, 1.00f, 0.12f, 1.0f);
+            sfxHurt = Assets.MakeSound(Assets.Hurt, 0.6f * volume, 1.0f, 0.1f, 1.2f);
+            sfxDeath = Assets.MakeSound(Assets.Death, 0.75f * volume, 1.0f, 0.06f, 1.5f);
+            sfxSpawn = Assets.MakeSound(Assets.Spawn, 0.5f * volume, 1.0f, 0.08f, 1.2f);
+            sfxJingle = Assets.MakeSound(Assets.Jingle, 0.32f * volume, 1.0f, 0.05f, 1f);
             // The jingle loop plays on the body's own AudioSource.
             Transform source = body ? body.Find("Audio Source") : null;
             sfxJingle.Source = source ? source.GetComponent<AudioSource>() : null;
@@ -540,8 +540,7 @@ namespace KeysMonster
                 }
             }
 
-            float speed = Plugin.KeysChaseSpeed.Value;
-            enemy.NavMeshAgent.OverrideAgent(speed, 14f, 0.25f);
+            enemy.NavMeshAgent.OverrideAgent(Plugin.KeysChaseSpeed.Value, 14f, 0.25f);
 
             stateTimer -= Time.deltaTime;
             if (stateTimer <= 0f)
@@ -986,9 +985,9 @@ namespace KeysMonster
             {
                 // The jingle plays while moving faster than 0.5 m/s or while stunned, and is
                 // always silent in Despawn.
-                bool pace = (bodySpeed > 0.5f || stunned) && currentState != State.Despawn;
+                bool jingling = (bodySpeed > 0.5f || stunned) && currentState != State.Despawn;
                 // Pitch runs from 0.85 at rest to 1.25 at 5 m/s and above. At 2.5 m/s it is 1.05.
-                sfxJingle.PlayLoop(pace, 4f, 3f, Mathf.Lerp(0.85f, 1.25f, Mathf.Clamp01(bodySpeed / 5f)));
+                sfxJingle.PlayLoop(jingling, 4f, 3f, Mathf.Lerp(0.85f, 1.25f, Mathf.Clamp01(bodySpeed / 5f)));
             }
         }
     }

@@ -60,10 +60,10 @@ namespace KeysMonster
                         face.Clear();
                         for (int i = 1; i < parts.Length; i++)
                         {
-                            var bits = parts[i].Split('/');
-                            int vi = ResolveIndex(bits[0], positions.Count, inv);
-                            int ti = bits.Length > 1 && bits[1].Length > 0 ? ResolveIndex(bits[1], uvs.Count, inv) : -1;
-                            int ni = bits.Length > 2 && bits[2].Length > 0 ? ResolveIndex(bits[2], normals.Count, inv) : -1;
+                            var corner = parts[i].Split('/');
+                            int vi = ResolveIndex(corner[0], positions.Count, inv);
+                            int ti = corner.Length > 1 && corner[1].Length > 0 ? ResolveIndex(corner[1], uvs.Count, inv) : -1;
+                            int ni = corner.Length > 2 && corner[2].Length > 0 ? ResolveIndex(corner[2], normals.Count, inv) : -1;
                             // A corner with an unresolvable or out-of-range position is dropped,
                             // and the face is fanned from the remaining corners.
                             if (vi < 0 || vi >= positions.Count) continue;
